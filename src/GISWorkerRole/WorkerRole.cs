@@ -5,9 +5,8 @@ using System.Text;
 using System.Threading;
 using System.IO;
 using Microsoft.WindowsAzure;
-using Microsoft.WindowsAzure.Diagnostics;
 using Microsoft.WindowsAzure.ServiceRuntime;
-using Microsoft.WindowsAzure.StorageClient;
+using Microsoft.WindowsAzure.Storage.Queue;
 using GPC_Overlay;
 
 namespace GISWorkerRole
@@ -134,6 +133,10 @@ namespace GISWorkerRole
                         Qhelper.DeleteMessage("gpcworkersdynamic", msg);
                     }
                 }
+
+                // What is left of the results after the last task is written as one last block.
+                BlobHelper.PutBlock(connectionString, "gpcfilesdynamic", "resultdynamic.xml", Guid.NewGuid().ToString(), outputBlob.ToString());
+                outputBlob.Clear();
 
                 processingTime = processingTime.Add(DateTime.Now.Subtract(ovlStart));
                 
@@ -403,7 +406,7 @@ namespace GISWorkerRole
             {
                 // Results build up in memory and are written as a block only once the next append
                 // would reach 2,000,000 characters. Whatever is left in outputBlob at job end is
-                // not written by the shown code.
+                // written by Run.
                 if (outputBlob.Length + PolygonList.Length >= 2000000)
                 {
                     string outputblobids = Guid.NewGuid().ToString();

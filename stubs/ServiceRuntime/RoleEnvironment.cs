@@ -1,0 +1,98 @@
+// Stand-in for Azure's role runtime (Microsoft.WindowsAzure.ServiceRuntime), with what the roles
+// use. Settings and instance counts come from src/GIS/ServiceConfiguration.cscfg; the role host
+// gives each process its instance id in the environment variable RoleInstanceId.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+
+namespace Microsoft.WindowsAzure.ServiceRuntime
+{
+    public abstract class RoleEntryPoint
+    {
+        public virtual bool OnStart() { return true; }
+        public virtual void Run() { }
+        public virtual void OnStop() { }
+    }
+
+    public class Role
+    {
+        public List<RoleInstance> Instances { get; internal set; }
+        internal Dictionary<string, string> settings;
+    }
+
+    public class RoleInstance
+    {
+        public string Id { get; internal set; }
+        public Role Role { get; internal set; }
+    }
+
+    public class LocalResource
+    {
+        public string RootPath { get; internal set; }
+    }
+
+    public abstract class RoleEnvironmentChange { }
+
+    public class RoleEnvironmentConfigurationSettingChange : RoleEnvironmentChange
+    {
+        public string ConfigurationSettingName { get; internal set; }
+    }
+
+    public class RoleEnvironmentChangedEventArgs : EventArgs
+    {
+        public IEnumerable<RoleEnvironmentChange> Changes { get; internal set; }
+    }
+
+    public static class RoleEnvironment
+    {
+        // The configuration does not change while the service runs.
+#pragma warning disable 67
+        public static event EventHandler<RoleEnvironmentChangedEventArgs> Changed;
+#pragma warning restore 67
+
+        internal static readonly Dictionary<string, Role> Roles = ReadConfiguration();
+
+        public static RoleInstance CurrentRoleInstance
+        {
+            get
+            {
+                string id = Environment.GetEnvironmentVariable("RoleInstanceId");
+                return Roles[id.Substring(0, id.LastIndexOf("_IN_"))].Instances.Single(i => i.Id == id);
+            }
+        }
+
+        public static string GetConfigurationSettingValue(string name)
+        {
+            return CurrentRoleInstance.Role.settings[name];
+        }
+
+        public static LocalResource GetLocalResource(string name)
+        {
+            string path = Path.Combine(Path.GetTempPath(), CurrentRoleInstance.Id, name);
+            Directory.CreateDirectory(path);
+            return new LocalResource { RootPath = path };
+        }
+
+        // The configuration is looked for upwards from the program's folder.
+        static Dictionary<string, Role> ReadConfiguration()
+        {
+            DirectoryInfo dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+            while (!File.Exists(Path.Combine(dir.FullName, "src/GIS/ServiceConfiguration.cscfg")))
+                dir = dir.Parent;
+            var roles = new Dictionary<string, Role>();
+            foreach (XElement element in XDocument.Load(Path.Combine(dir.FullName, "src/GIS/ServiceConfiguration.cscfg")).Root.Elements())
+            {
+                string name = (string)element.Attribute("name");
+                Role role = new Role();
+                role.Instances = Enumerable.Range(0, (int)element.Elements().Single(e => e.Name.LocalName == "Instances").Attribute("count"))
+                    .Select(i => new RoleInstance { Id = name + "_IN_" + i, Role = role }).ToList();
+                role.settings = element.Descendants().Where(e => e.Attribute("value") != null)
+                    .ToDictionary(e => (string)e.Attribute("name"), e => (string)e.Attribute("value"));
+                roles.Add(name, role);
+            }
+            return roles;
+        }
+    }
+}

@@ -1,0 +1,83 @@
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Clipper2Lib;
+using GPC_Overlay;
+using GPC_Overlay.Tests;
+using Microsoft.WindowsAzure.ServiceRuntime;
+using Microsoft.WindowsAzure.Storage;
+using Microsoft.WindowsAzure.Storage.Queue;
+using Xunit;
+
+namespace GISWorkerRole.Tests
+{
+    // Needs Azurite on 127.0.0.1.
+    public class WorkerRoleTests
+    {
+        const string storage = "UseDevelopmentStorage=true";
+
+        static string Layer(params Polygon[] polygons)
+        {
+            return "<layer>" + string.Concat(polygons.Select(Parser.PolygonToString)) + "</layer>";
+        }
+
+        [Fact]
+        public void TwoInstancesWriteTheClippedPairsToResultdynamic()
+        {
+            CloudQueueClient queues = CloudStorageAccount.Parse(storage).CreateCloudQueueClient();
+            QueueHelper status = new QueueHelper(storage);
+            int done = 0, timings = 0;
+            foreach (string name in new[] { "inputqueuedynamic", "gpcresultdynamic", "blobcountdynamic", "timingqueuedynamic" })
+            {
+                CloudQueue queue = queues.GetQueueReference(name);
+                queue.CreateIfNotExists();
+                queue.Clear();
+            }
+            BlobHelper.PutBlobText(storage, "gpcfilesdynamic", "resultdynamic.xml", "");
+            BlobHelper.PutBlobText(storage, "gpcfilesdynamic", "base.gml", Layer(Layers.Square("b0", 0, 0, 10, 10), Layers.Square("b1", 20, 0, 30, 10), Layers.Square("b2", 40, 0, 50, 10)));
+            BlobHelper.PutBlobText(storage, "gpcfilesdynamic", "overlay.gml", Layer(Layers.Square("o0", 5, 5, 25, 15), Layers.Square("o1", 60, 0, 70, 10)));
+            QueueHelper.PutMessageStatic(storage, "inputqueuedynamic", new CloudQueueMessage("base.gml[overlay.gml[Intersection"));
+
+            // The role host in this folder; xunit runs a shadow copy of the tests.
+            string roleHost = new System.Uri(typeof(RoleEntryPoint).Assembly.CodeBase).LocalPath;
+            using (Process host = Process.Start(new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName, "\"" + roleHost + "\" GISWorkerRole")
+            { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                host.BeginOutputReadLine();
+                for (int i = 0; i < 120 && (done < 3 || timings < 2); i++)
+                {
+                    Thread.Sleep(500);
+                    status.GetApproxMessageCount("gpcresultdynamic", ref done);
+                    status.GetApproxMessageCount("timingqueuedynamic", ref timings);
+                }
+                CloudQueue input = queues.GetQueueReference("inputqueuedynamic");
+                input.DeleteMessage(input.GetMessage());
+                host.Kill();
+            }
+
+            string result = "", file = Path.GetTempFileName();
+            new BlobHelper(storage).GetBlob("gpcfilesdynamic", "resultdynamic.xml", ref result);
+            File.WriteAllText(file, "<result>" + result + "</result>");
+            var clipped = new Parser(file).poly.OrderBy(p => p.fID).ToList();
+            Assert.Equal(new[] { "b0-o0", "b1-o0" }, clipped.Select(p => p.fID));
+            Assert.All(clipped, p => Assert.Equal(25, Clipper.Area(p.Rings), 6));
+        }
+    }
+
+    public class BlobHelperTests
+    {
+        [Fact]
+        public void PutBlockKeepsEveryBlockOfWritersThatCommitAtOnce()
+        {
+            BlobHelper.PutBlobText("UseDevelopmentStorage=true", "gpcfilesdynamic", "blocks", "");
+
+            Enumerable.Range(0, 8).AsParallel().WithDegreeOfParallelism(8).ForAll(i =>
+                BlobHelper.PutBlock("UseDevelopmentStorage=true", "gpcfilesdynamic", "blocks", System.Guid.NewGuid().ToString(), i + ";"));
+
+            string text = "";
+            new BlobHelper("UseDevelopmentStorage=true").GetBlob("gpcfilesdynamic", "blocks", ref text);
+            Assert.Equal(Enumerable.Range(0, 8), text.TrimEnd(';').Split(';').Select(int.Parse).OrderBy(i => i));
+        }
+    }
+}
