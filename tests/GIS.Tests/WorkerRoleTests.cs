@@ -28,7 +28,7 @@ namespace GISWorkerRole.Tests
             CloudQueueClient queues = CloudStorageAccount.Parse(storage).CreateCloudQueueClient();
             QueueHelper status = new QueueHelper(storage);
             int done = 0, timings = 0;
-            foreach (string name in new[] { "inputqueuedynamic", "gpcresultdynamic", "blobcountdynamic", "timingqueuedynamic" })
+            foreach (string name in new[] { "inputqueuedynamic", "gpcworkersdynamic", "gpcresultdynamic", "blobcountdynamic", "timingqueuedynamic" })
             {
                 CloudQueue queue = queues.GetQueueReference(name);
                 queue.CreateIfNotExists();
