@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -17,10 +18,14 @@ namespace GPC_Overlay
             client = CloudStorageAccount.Parse(connectionString).CreateCloudBlobClient();
         }
 
+        // Containers created by this process, so each task's calls don't create them again.
+        static readonly ConcurrentDictionary<System.Uri, bool> created = new ConcurrentDictionary<System.Uri, bool>();
+
         CloudBlockBlob Blob(string container, string blob)
         {
             CloudBlobContainer blobContainer = client.GetContainerReference(container);
-            blobContainer.CreateIfNotExists();
+            if (!created.ContainsKey(blobContainer.Uri))
+                created[blobContainer.Uri] = blobContainer.CreateIfNotExists();
             return blobContainer.GetBlockBlobReference(blob);
         }
 

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Concurrent;
 using Microsoft.WindowsAzure.Storage;
 using Microsoft.WindowsAzure.Storage.Queue;
 
@@ -13,10 +15,14 @@ namespace GPC_Overlay
             client = CloudStorageAccount.Parse(connectionString).CreateCloudQueueClient();
         }
 
+        // Queues created by this process, so the processing loop's calls don't create them again.
+        static readonly ConcurrentDictionary<Uri, bool> created = new ConcurrentDictionary<Uri, bool>();
+
         CloudQueue Queue(string queue)
         {
             CloudQueue cloudQueue = client.GetQueueReference(queue);
-            cloudQueue.CreateIfNotExists();
+            if (!created.ContainsKey(cloudQueue.Uri))
+                created[cloudQueue.Uri] = cloudQueue.CreateIfNotExists();
             return cloudQueue;
         }
 

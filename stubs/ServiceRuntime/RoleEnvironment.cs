@@ -79,10 +79,11 @@ namespace Microsoft.WindowsAzure.ServiceRuntime
         static Dictionary<string, Role> ReadConfiguration()
         {
             DirectoryInfo dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!File.Exists(Path.Combine(dir.FullName, "src/GIS/ServiceConfiguration.cscfg")))
+            string file;
+            while (!File.Exists(file = Path.Combine(dir.FullName, "src/GIS/ServiceConfiguration.cscfg")))
                 dir = dir.Parent;
             var roles = new Dictionary<string, Role>();
-            foreach (XElement element in XDocument.Load(Path.Combine(dir.FullName, "src/GIS/ServiceConfiguration.cscfg")).Root.Elements())
+            foreach (XElement element in XDocument.Load(file).Root.Elements())
             {
                 string name = (string)element.Attribute("name");
                 Role role = new Role();
