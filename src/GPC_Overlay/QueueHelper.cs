@@ -53,9 +53,17 @@ namespace GPC_Overlay
             return true;
         }
 
+        // A message that another receiver took in the meantime is no longer this one's to delete
+        // (Azurite's concurrent gets do that); it comes back after its visibility timeout.
         public void DeleteMessage(string queue, CloudQueueMessage message)
         {
-            Queue(queue).DeleteMessage(message);
+            try
+            {
+                Queue(queue).DeleteMessage(message);
+            }
+            catch (StorageException e) when (e.RequestInformation.ErrorCode == "MessageNotFound")
+            {
+            }
         }
 
         public static void PutMessageStatic(string connectionString, string queue, CloudQueueMessage message)

@@ -65,19 +65,33 @@ namespace GISWorkerRole.Tests
         }
     }
 
-    public class BlobHelperTests
+    public class StorageHelperTests
     {
+        const string storage = "UseDevelopmentStorage=true";
+
         [Fact]
         public void PutBlockKeepsEveryBlockOfWritersThatCommitAtOnce()
         {
-            BlobHelper.PutBlobText("UseDevelopmentStorage=true", "gpcfilesdynamic", "blocks", "");
+            BlobHelper.PutBlobText(storage, "gpcfilesdynamic", "blocks", "");
 
             Enumerable.Range(0, 8).AsParallel().WithDegreeOfParallelism(8).ForAll(i =>
-                BlobHelper.PutBlock("UseDevelopmentStorage=true", "gpcfilesdynamic", "blocks", System.Guid.NewGuid().ToString(), i + ";"));
+                BlobHelper.PutBlock(storage, "gpcfilesdynamic", "blocks", System.Guid.NewGuid().ToString(), i + ";"));
 
             string text = "";
-            new BlobHelper("UseDevelopmentStorage=true").GetBlob("gpcfilesdynamic", "blocks", ref text);
+            new BlobHelper(storage).GetBlob("gpcfilesdynamic", "blocks", ref text);
             Assert.Equal(Enumerable.Range(0, 8), text.TrimEnd(';').Split(';').Select(int.Parse).OrderBy(i => i));
+        }
+
+        [Fact]
+        public void DeleteMessageOfAMessageNoLongerThereDoesNotThrow()
+        {
+            QueueHelper queues = new QueueHelper(storage);
+            QueueHelper.PutMessageStatic(storage, "deletes", new CloudQueueMessage("task"));
+            CloudQueueMessage message = null;
+            queues.GetMessage("deletes", ref message);
+
+            queues.DeleteMessage("deletes", message);
+            queues.DeleteMessage("deletes", message);
         }
     }
 }
