@@ -8,9 +8,7 @@ namespace GPC_Overlay
         // Ranges smaller than this are sorted on the current thread.
         private const int sequentialThreshold = 2048;
 
-        /// <summary>
-        /// Sorts the polygons in place by their bounding box's lowest x, ascending or descending.
-        /// </summary>
+        // Sorts the polygons in place by their bounding box's lowest x, ascending or descending.
         public static void QuicksortParallel(List<Polygon> list, bool ascending)
         {
             quicksort(list, 0, list.Count - 1, ascending ? 1 : -1);

@@ -7,18 +7,14 @@ using Clipper2Lib;
 
 namespace GPC_Overlay
 {
-    /// <summary>
-    /// Reads GML3 polygon layers, such as ogr2ogr writes, and writes polygons as GML fragments.
-    /// </summary>
+    // Reads GML3 polygon layers, such as ogr2ogr writes, and writes polygons as GML fragments.
     public class Parser
     {
         private static readonly XNamespace gml = "http://www.opengis.net/gml";
 
         public List<Polygon> poly;
 
-        /// <summary>
-        /// One Polygon for each gml:Polygon in the file, also those inside a multi-geometry.
-        /// </summary>
+        // One Polygon for each gml:Polygon in the file, also those inside a multi-geometry.
         public Parser(string fileName)
         {
             poly = XDocument.Load(fileName).Descendants(gml + "Polygon").Select(readPolygon).ToList();
@@ -52,10 +48,7 @@ namespace GPC_Overlay
             return polygon;
         }
 
-        /// <summary>
-        /// The polygon alone, without its overlayPolygons, as one gml:featureMember holding a
-        /// gml:MultiSurface with a gml:Polygon for each part; "" when it has no rings.
-        /// </summary>
+        // The polygon alone as one gml:featureMember; "" when it has no rings.
         public static string PolygonToString(Polygon polygon)
         {
             if (polygon.parts.Count == 0)
@@ -69,17 +62,13 @@ namespace GPC_Overlay
                 .ToString(SaveOptions.DisableFormatting);
         }
 
-        // GML repeats the first point to close a ring.
         private static string posList(PathD ring)
         {
             return string.Join(" ", ring.Concat(ring.Take(1)).Select(point =>
                 point.x.ToString("R", CultureInfo.InvariantCulture) + " " + point.y.ToString("R", CultureInfo.InvariantCulture)));
         }
 
-        /// <summary>
-        /// The inverse of the task text that the worker role writes: split on '[', the first piece
-        /// is the polygon and the others its overlayPolygons.
-        /// </summary>
+        // Reads a task text: the polygon, then its overlayPolygons, split by '['.
         public static Polygon PolygonFromString(string text)
         {
             List<Polygon> pieces = text.Split('[').Select(fragmentToPolygon).ToList();
@@ -96,11 +85,8 @@ namespace GPC_Overlay
             return polygon;
         }
 
-        /// <summary>
-        /// Gives each base polygon the overlay polygons whose bounding boxes meet its own. The
-        /// overlay list must be sorted ascending by lowest x (ParallelSort), since the scan for a
-        /// base polygon stops at the first overlay polygon that starts to its right.
-        /// </summary>
+        // Gives each base polygon the overlay polygons whose bounding boxes meet its own; the
+        // overlay list must be sorted ascending by lowest x.
         public static void createRelationships(ref List<Polygon> basePoly, ref List<Polygon> overlayPoly)
         {
             foreach (Polygon basePolygon in basePoly)
@@ -111,7 +97,7 @@ namespace GPC_Overlay
                     RectD other = overlayPolygon.Bounds;
                     if (other.left > box.right)
                         break;
-                    // Boxes that only touch meet too (RectD.Intersects leaves those out); top is the lowest y.
+                    // Boxes that only touch meet too; top is the lowest y.
                     if (other.right >= box.left && other.top <= box.bottom && other.bottom >= box.top)
                         basePolygon.overlayPolygons.Add(overlayPolygon);
                 }
@@ -123,9 +109,6 @@ namespace GPC_Overlay
             Trace.WriteLine(message, category);
         }
 
-        /// <summary>
-        /// Reports an error.
-        /// </summary>
         public static void logEntry(string message)
         {
             logEntry(message, "Error");

@@ -12,16 +12,12 @@ namespace GPC_Overlay
         public string srsDimension = "2";
         public List<Polygon> overlayPolygons = new List<Polygon>();
 
-        /// <summary>
-        /// Each part is one outer ring followed by its holes; rings are not closed by a repeated point.
-        /// </summary>
+        // Each part is one outer ring followed by its holes; rings are not closed by a repeated point.
         public List<PathsD> parts = new List<PathsD>();
 
         private RectD? bounds;
 
-        /// <summary>
-        /// Bounding box of all rings, computed on first use once the rings are in place.
-        /// </summary>
+        // Computed on first use.
         public RectD Bounds
         {
             get
@@ -37,9 +33,6 @@ namespace GPC_Overlay
             get { return new PathsD(parts.SelectMany(part => part)); }
         }
 
-        /// <summary>
-        /// Returns this op other as a new Polygon, holes kept.
-        /// </summary>
         public Polygon Clip(GpcOperation op, Polygon other)
         {
             ClipType clipType = (ClipType)Enum.Parse(typeof(ClipType), op.ToString(), true);
@@ -51,7 +44,7 @@ namespace GPC_Overlay
             return result;
         }
 
-        // Outer rings are the children of the tree (or of a hole); their children are their holes.
+        // Outer rings are the tree's (or a hole's) children; their children are their holes.
         private static void addParts(PolyPathD node, List<PathsD> parts)
         {
             foreach (PolyPathD outer in node)

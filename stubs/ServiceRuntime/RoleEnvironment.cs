@@ -1,6 +1,5 @@
-// Stand-in for Azure's role runtime (Microsoft.WindowsAzure.ServiceRuntime), with what the roles
-// use. Settings and instance counts come from src/GIS/ServiceConfiguration.cscfg; the role host
-// gives each process its instance id in the environment variable RoleInstanceId.
+// Stand-in for Azure's role runtime, with what the roles use, read from
+// src/GIS/ServiceConfiguration.cscfg; a process's instance id is in the variable RoleInstanceId.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -18,31 +17,31 @@ namespace Microsoft.WindowsAzure.ServiceRuntime
 
     public class Role
     {
-        public List<RoleInstance> Instances { get; internal set; }
+        public List<RoleInstance> Instances;
         internal Dictionary<string, string> settings;
     }
 
     public class RoleInstance
     {
-        public string Id { get; internal set; }
-        public Role Role { get; internal set; }
+        public string Id;
+        public Role Role;
     }
 
     public class LocalResource
     {
-        public string RootPath { get; internal set; }
+        public string RootPath;
     }
 
     public abstract class RoleEnvironmentChange { }
 
     public class RoleEnvironmentConfigurationSettingChange : RoleEnvironmentChange
     {
-        public string ConfigurationSettingName { get; internal set; }
+        public string ConfigurationSettingName;
     }
 
     public class RoleEnvironmentChangedEventArgs : EventArgs
     {
-        public IEnumerable<RoleEnvironmentChange> Changes { get; internal set; }
+        public IEnumerable<RoleEnvironmentChange> Changes;
     }
 
     public static class RoleEnvironment

@@ -1,6 +1,5 @@
 // Stand-in for Azure's role host: `Microsoft.WindowsAzure.ServiceRuntime.exe RoleName`, run from
-// the role's bin folder, starts each of the role's instances in its own process (ids RoleName_IN_0,
-// RoleName_IN_1, ...), which writes Trace to its console, calls OnStart, then Run.
+// the role's bin folder, starts each of the role's instances in its own process.
 using System;
 using System.Diagnostics;
 using System.Linq;

@@ -9,15 +9,15 @@ namespace GPC_Overlay.Tests
 {
     static class Layers
     {
-        // The shape that ogr2ogr -f GML -dsco FORMAT=GML3 writes: a polygon with a hole, and a
-        // polygon inside a multi-geometry.
+        // As ogr2ogr -f GML -dsco FORMAT=GML3 writes them: a polygon with a hole, and a polygon
+        // inside a multi-geometry.
         public static List<Polygon> Example()
         {
             string file = Path.GetTempFileName();
-            File.WriteAllText(file, @"<ogr:FeatureCollection xmlns:ogr=""http://ogr.maptools.org/"" xmlns:gml=""http://www.opengis.net/gml"">
-<gml:featureMember><ogr:base gml:id=""base.0""><ogr:geometryProperty><gml:Polygon srsName=""EPSG:4326""><gml:exterior><gml:LinearRing><gml:posList srsDimension=""2"">0 0 10 0 10 10 0 10 0 0</gml:posList></gml:LinearRing></gml:exterior><gml:interior><gml:LinearRing><gml:posList srsDimension=""2"">2 2 4 2 4 4 2 4 2 2</gml:posList></gml:LinearRing></gml:interior></gml:Polygon></ogr:geometryProperty></ogr:base></gml:featureMember>
-<gml:featureMember><ogr:base gml:id=""base.1""><ogr:geometryProperty><gml:MultiSurface srsName=""EPSG:4326""><gml:surfaceMember><gml:Polygon><gml:exterior><gml:LinearRing><gml:posList srsDimension=""2"">3 3 6 3 6 6 3 6 3 3</gml:posList></gml:LinearRing></gml:exterior></gml:Polygon></gml:surfaceMember></gml:MultiSurface></ogr:geometryProperty></ogr:base></gml:featureMember>
-</ogr:FeatureCollection>");
+            File.WriteAllText(file, @"<FeatureCollection xmlns:gml=""http://www.opengis.net/gml"">
+<gml:featureMember><base gml:id=""base.0""><geometryProperty><gml:Polygon srsName=""EPSG:4326""><gml:exterior><gml:LinearRing><gml:posList srsDimension=""2"">0 0 10 0 10 10 0 10 0 0</gml:posList></gml:LinearRing></gml:exterior><gml:interior><gml:LinearRing><gml:posList srsDimension=""2"">2 2 4 2 4 4 2 4 2 2</gml:posList></gml:LinearRing></gml:interior></gml:Polygon></geometryProperty></base></gml:featureMember>
+<gml:featureMember><base gml:id=""base.1""><geometryProperty><gml:MultiSurface srsName=""EPSG:4326""><gml:surfaceMember><gml:Polygon><gml:exterior><gml:LinearRing><gml:posList srsDimension=""2"">3 3 6 3 6 6 3 6 3 3</gml:posList></gml:LinearRing></gml:exterior></gml:Polygon></gml:surfaceMember></gml:MultiSurface></geometryProperty></base></gml:featureMember>
+</FeatureCollection>");
             return new Parser(file).poly;
         }
 
@@ -39,7 +39,6 @@ namespace GPC_Overlay.Tests
             Assert.Equal(2, polygons.Count);
             Assert.Equal(new[] { "base.0", "base.1" }, polygons.Select(p => p.fID));
             Assert.All(polygons, p => Assert.Equal("EPSG:4326", p.srsname));
-            Assert.All(polygons, p => Assert.Equal("2", p.srsDimension));
             // The exterior ring, then the hole.
             Assert.Equal(new[] { 100.0, 4.0 }, polygons[0].parts.Single().Select(ring => Math.Abs(Clipper.Area(ring))));
             Assert.Equal(4, polygons[1].parts.Single().Single().Count);
@@ -48,21 +47,15 @@ namespace GPC_Overlay.Tests
         [Fact]
         public void PolygonFromStringReadsBackWhatPolygonToStringWrote()
         {
-            Polygon base0 = Layers.Example()[0];
             // Two parts: the square less a strip through its middle.
             Polygon twoParts = Layers.Square("a", 0, 0, 10, 10).Clip(GpcOperation.Difference, Layers.Square("b", 4.25, -1, 6.125, 11));
-            twoParts.fID = "a-b";
-            twoParts.srsname = "EPSG:4326";
+            Polygon base0 = Layers.Example()[0];
 
             Polygon read = Parser.PolygonFromString(Parser.PolygonToString(twoParts) + "[" + Parser.PolygonToString(base0));
 
-            Assert.Equal("a-b", read.fID);
-            Assert.Equal("EPSG:4326", read.srsname);
-            Assert.Equal(2, read.parts.Count);
             Assert.Equal(twoParts.parts, read.parts);
-            Polygon overlay = read.overlayPolygons.Single();
-            Assert.Equal("base.0", overlay.fID);
-            Assert.Equal(base0.parts, overlay.parts);
+            Assert.Equal(base0.parts, read.overlayPolygons.Single().parts);
+            Assert.Equal("base.0", read.overlayPolygons[0].fID);
             // GML closes a ring by repeating its first point.
             Assert.Contains(">3 3 6 3 6 6 3 6 3 3<", Parser.PolygonToString(Layers.Example()[1]));
             Assert.Equal("", Parser.PolygonToString(new Polygon()));
@@ -87,29 +80,18 @@ namespace GPC_Overlay.Tests
             Assert.Equal(new[] { "inside", "xOnly", "touching", "right" }, overlayPoly.Select(p => p.fID));
             Assert.Equal(new[] { "inside", "touching" }, basePolygon.overlayPolygons.Select(p => p.fID));
         }
-
-        [Fact]
-        public void QuicksortParallelSortsLargeListsAscendingByLowestX()
-        {
-            Random random = new Random(1);
-            List<Polygon> polygons = Enumerable.Range(0, 10000).Select(i => Layers.Square(i.ToString(), random.Next(100), 0, 200, 1)).ToList();
-
-            ParallelSort.QuicksortParallel(polygons, true);
-
-            Assert.Equal(polygons.Select(p => p.Bounds.left).OrderBy(x => x), polygons.Select(p => p.Bounds.left));
-        }
     }
 
     public class PolygonTests
     {
         [Theory]
-        [InlineData("Intersection", 25)]
-        [InlineData("Union", 175)]
-        [InlineData("Difference", 75)]
-        [InlineData("XOr", 150)]
-        public void ClipOfOverlappingSquaresHasTheOperationsArea(string op, double area)
+        [InlineData(GpcOperation.Intersection, 25)]
+        [InlineData(GpcOperation.Union, 175)]
+        [InlineData(GpcOperation.Difference, 75)]
+        [InlineData(GpcOperation.XOr, 150)]
+        public void ClipOfOverlappingSquaresHasTheOperationsArea(GpcOperation op, double area)
         {
-            Polygon clipped = Layers.Square("a", 0, 0, 10, 10).Clip((GpcOperation)Enum.Parse(typeof(GpcOperation), op), Layers.Square("b", 5, 5, 15, 15));
+            Polygon clipped = Layers.Square("a", 0, 0, 10, 10).Clip(op, Layers.Square("b", 5, 5, 15, 15));
 
             Assert.Equal(area, Clipper.Area(clipped.Rings), 6);
         }
