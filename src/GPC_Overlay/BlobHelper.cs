@@ -18,7 +18,7 @@ namespace GPC_Overlay
             client = CloudStorageAccount.Parse(connectionString).CreateCloudBlobClient();
         }
 
-        // Containers created by this process, so each task's calls don't create them again.
+        // Containers this process created.
         static readonly ConcurrentDictionary<System.Uri, bool> created = new ConcurrentDictionary<System.Uri, bool>();
 
         CloudBlockBlob Blob(string container, string blob)
@@ -46,12 +46,11 @@ namespace GPC_Overlay
 
         public void DeleteBlob(string container, string blob)
         {
-            Blob(container, blob).Delete();
+            Blob(container, blob).DeleteIfExists();
         }
 
-        // Appends text as one more committed block; blockId is a GUID string. When another
-        // writer commits in between, the commit is refused (and this block may be dropped), so
-        // both are tried again.
+        // Appends text as one more block. When another writer commits in between, the commit is
+        // refused, and both are tried again.
         public static void PutBlock(string connectionString, string container, string blob, string blockId, string text)
         {
             CloudBlockBlob blockBlob = new BlobHelper(connectionString).Blob(container, blob);

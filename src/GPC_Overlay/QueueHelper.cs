@@ -15,7 +15,7 @@ namespace GPC_Overlay
             client = CloudStorageAccount.Parse(connectionString).CreateCloudQueueClient();
         }
 
-        // Queues created by this process, so the processing loop's calls don't create them again.
+        // Queues this process created.
         static readonly ConcurrentDictionary<Uri, bool> created = new ConcurrentDictionary<Uri, bool>();
 
         CloudQueue Queue(string queue)
@@ -53,8 +53,8 @@ namespace GPC_Overlay
             return true;
         }
 
-        // A message that another receiver took in the meantime is no longer this one's to delete
-        // (Azurite's concurrent gets do that); it comes back after its visibility timeout.
+        // A message that another receiver took meanwhile (Azurite's concurrent gets do that) is not
+        // this one's to delete.
         public void DeleteMessage(string queue, CloudQueueMessage message)
         {
             try
@@ -64,6 +64,11 @@ namespace GPC_Overlay
             catch (StorageException e) when (e.RequestInformation.ErrorCode == "MessageNotFound")
             {
             }
+        }
+
+        public void ClearQueue(string queue)
+        {
+            Queue(queue).Clear();
         }
 
         public static void PutMessageStatic(string connectionString, string queue, CloudQueueMessage message)

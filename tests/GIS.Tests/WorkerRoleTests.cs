@@ -6,9 +6,10 @@ using Clipper2Lib;
 using GPC_Overlay;
 using GPC_Overlay.Tests;
 using Microsoft.WindowsAzure.ServiceRuntime;
-using Microsoft.WindowsAzure.Storage;
 using Microsoft.WindowsAzure.Storage.Queue;
 using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace GISWorkerRole.Tests
 {
@@ -25,15 +26,11 @@ namespace GISWorkerRole.Tests
         [Fact]
         public void TwoInstancesWriteTheClippedPairsToResultdynamic()
         {
-            CloudQueueClient queues = CloudStorageAccount.Parse(storage).CreateCloudQueueClient();
             QueueHelper status = new QueueHelper(storage);
             int done = 0, timings = 0;
-            foreach (string name in new[] { "inputqueuedynamic", "gpcworkersdynamic", "gpcresultdynamic", "blobcountdynamic", "timingqueuedynamic" })
-            {
-                CloudQueue queue = queues.GetQueueReference(name);
-                queue.CreateIfNotExists();
-                queue.Clear();
-            }
+            string[] queues = { "inputqueuedynamic", "gpcworkersdynamic", "gpcresultdynamic", "blobcountdynamic", "timingqueuedynamic" };
+            foreach (string name in queues)
+                status.ClearQueue(name);
             BlobHelper.PutBlobText(storage, "gpcfilesdynamic", "resultdynamic.xml", "");
             BlobHelper.PutBlobText(storage, "gpcfilesdynamic", "base.gml", Layer(Layers.Square("b0", 0, 0, 10, 10), Layers.Square("b1", 20, 0, 30, 10), Layers.Square("b2", 40, 0, 50, 10)));
             BlobHelper.PutBlobText(storage, "gpcfilesdynamic", "overlay.gml", Layer(Layers.Square("o0", 5, 5, 25, 15), Layers.Square("o1", 60, 0, 70, 10)));
@@ -41,20 +38,18 @@ namespace GISWorkerRole.Tests
 
             // The role host in this folder; xunit runs a shadow copy of the tests.
             string roleHost = new System.Uri(typeof(RoleEntryPoint).Assembly.CodeBase).LocalPath;
-            using (Process host = Process.Start(new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName, "\"" + roleHost + "\" GISWorkerRole")
-            { UseShellExecute = false, RedirectStandardOutput = true }))
+            Process host = Process.Start(new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName, "\"" + roleHost + "\" GISWorkerRole")
+            { UseShellExecute = false, RedirectStandardOutput = true });
+            host.BeginOutputReadLine();
+            for (int i = 0; i < 120 && (done < 3 || timings < 2); i++)
             {
-                host.BeginOutputReadLine();
-                for (int i = 0; i < 120 && (done < 3 || timings < 2); i++)
-                {
-                    Thread.Sleep(500);
-                    status.GetApproxMessageCount("gpcresultdynamic", ref done);
-                    status.GetApproxMessageCount("timingqueuedynamic", ref timings);
-                }
-                CloudQueue input = queues.GetQueueReference("inputqueuedynamic");
-                input.DeleteMessage(input.GetMessage());
-                host.Kill();
+                Thread.Sleep(500);
+                status.GetApproxMessageCount("gpcresultdynamic", ref done);
+                status.GetApproxMessageCount("timingqueuedynamic", ref timings);
             }
+            foreach (string name in queues)
+                status.ClearQueue(name);
+            host.Kill();
 
             string result = "", file = Path.GetTempFileName();
             new BlobHelper(storage).GetBlob("gpcfilesdynamic", "resultdynamic.xml", ref result);
@@ -63,11 +58,6 @@ namespace GISWorkerRole.Tests
             Assert.Equal(new[] { "b0-o0", "b1-o0" }, clipped.Select(p => p.fID));
             Assert.All(clipped, p => Assert.Equal(25, Clipper.Area(p.Rings), 6));
         }
-    }
-
-    public class StorageHelperTests
-    {
-        const string storage = "UseDevelopmentStorage=true";
 
         [Fact]
         public void PutBlockKeepsEveryBlockOfWritersThatCommitAtOnce()
