@@ -29,7 +29,7 @@ namespace GISWebRole
             if (!BaseFile.HasFile || !OverlayFile.HasFile)
                 Message.Text = "Choose both a base layer and an overlay layer.";
             else if (QueueHelper.PeekMessage(connectionString, "inputqueuedynamic", ref message))
-                Message.Text = "A job is running; submit when it has finished.";
+                Message.Text = "A job is running.";
             else
             {
                 foreach (var file in new[] { BaseFile, OverlayFile })

@@ -36,7 +36,7 @@ namespace GISWorkerRole.Tests
             BlobHelper.PutBlobText(storage, "gpcfilesdynamic", "overlay.gml", Layer(Layers.Square("o0", 5, 5, 25, 15), Layers.Square("o1", 60, 0, 70, 10)));
             QueueHelper.PutMessageStatic(storage, "inputqueuedynamic", new CloudQueueMessage("base.gml[overlay.gml[Intersection"));
 
-            // The role host in this folder; xunit runs a shadow copy of the tests.
+            // xunit runs a shadow copy of the tests.
             string roleHost = new System.Uri(typeof(RoleEntryPoint).Assembly.CodeBase).LocalPath;
             Process host = Process.Start(new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName, "\"" + roleHost + "\" GISWorkerRole")
             { UseShellExecute = false, RedirectStandardOutput = true });
