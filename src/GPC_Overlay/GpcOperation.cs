@@ -1,8 +1,6 @@
 namespace GPC_Overlay
 {
-    /// <summary>
-    /// The overlay operations; a job names one in text that Enum.Parse reads.
-    /// </summary>
+    // The overlay operations; a job names one in text that Enum.Parse reads.
     public enum GpcOperation
     {
         Difference,

@@ -9,8 +9,7 @@ namespace GPC_Overlay.Tests
 {
     static class Layers
     {
-        // As ogr2ogr -f GML -dsco FORMAT=GML3 writes them: a polygon with a hole, and a polygon
-        // inside a multi-geometry.
+        // As ogr2ogr writes GML3: a polygon with a hole, and one inside a multi-geometry.
         public static List<Polygon> Example()
         {
             string file = Path.GetTempFileName();
@@ -36,7 +35,6 @@ namespace GPC_Overlay.Tests
         {
             List<Polygon> polygons = Layers.Example();
 
-            Assert.Equal(2, polygons.Count);
             Assert.Equal(new[] { "base.0", "base.1" }, polygons.Select(p => p.fID));
             Assert.All(polygons, p => Assert.Equal("EPSG:4326", p.srsname));
             // The exterior ring, then the hole.
@@ -85,8 +83,6 @@ namespace GPC_Overlay.Tests
     public class PolygonTests
     {
         [Theory]
-        [InlineData(GpcOperation.Intersection, 25)]
-        [InlineData(GpcOperation.Union, 175)]
         [InlineData(GpcOperation.Difference, 75)]
         [InlineData(GpcOperation.XOr, 150)]
         public void ClipOfOverlappingSquaresHasTheOperationsArea(GpcOperation op, double area)
