@@ -6,6 +6,7 @@ using System.Threading;
 using System.IO;
 using Microsoft.WindowsAzure;
 using Microsoft.WindowsAzure.ServiceRuntime;
+using Microsoft.WindowsAzure.Storage;
 using Microsoft.WindowsAzure.Storage.Queue;
 using GPC_Overlay;
 
@@ -129,8 +130,8 @@ namespace GISWorkerRole
                     // be finished by the others.
                     if (Qhelper.GetMessage("gpcworkersdynamic", ref msg))
                     {
-                        _handleBlob(msg.AsString, DateTime.Now);
-                        Qhelper.DeleteMessage("gpcworkersdynamic", msg);
+                        if (_handleBlob(msg.AsString, DateTime.Now))
+                            Qhelper.DeleteMessage("gpcworkersdynamic", msg);
                     }
                 }
 
@@ -304,7 +305,7 @@ namespace GISWorkerRole
             }
         }
 
-        // true if the task blob was processed and deleted
+        // true if the task is done: processed here, or its blob already gone
         private bool _handleBlob(string blobid, DateTime timeToRead)
         {
             BlobHelper bh = new BlobHelper(connectionString);
@@ -320,7 +321,7 @@ namespace GISWorkerRole
             catch (Exception e)
             {
                 Parser.logEntry(e.Message + " :Error during GetBlob.");
-                return false;
+                return (e as StorageException)?.RequestInformation.HttpStatusCode == 404;
             }
             // Timed only when the download succeeds.
             taskDownloadingTime = taskDownloadingTime.Add(DateTime.Now - now);
@@ -352,7 +353,7 @@ namespace GISWorkerRole
             catch (Exception e)
             {
                 Parser.logEntry(e.Message + " :Error during residue deletion.");
-                return false;
+                return true;
             }
             return true;
         }
