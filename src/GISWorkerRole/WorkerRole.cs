@@ -425,6 +425,7 @@ namespace GISWorkerRole
             catch (Exception e)
             {
                 Parser.logEntry(e.Message + " :Error during put block/message - " + e.InnerException);
+                throw;
             }
 
         }
