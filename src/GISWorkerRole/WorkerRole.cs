@@ -275,33 +275,37 @@ namespace GISWorkerRole
             // each prefixed by '['. Empty overlay strings are skipped so no empty fields appear.
             foreach (Polygon poly in basePoly)
             {
-                readText.Clear();
-                readText.Append(Parser.PolygonToString(poly));
-                try
+                for (bool written = false; !written; )
                 {
-                    foreach (Polygon opoly in poly.overlayPolygons)
+                    readText.Clear();
+                    readText.Append(Parser.PolygonToString(poly));
+                    try
                     {
-                        string ovlyPoly = Parser.PolygonToString(opoly);
-                        if (ovlyPoly.Length > 0)
-                            readText.Append("[" + ovlyPoly);
-                    }
+                        foreach (Polygon opoly in poly.overlayPolygons)
+                        {
+                            string ovlyPoly = Parser.PolygonToString(opoly);
+                            if (ovlyPoly.Length > 0)
+                                readText.Append("[" + ovlyPoly);
+                        }
 
-                    string connnectionString = RoleEnvironment.GetConfigurationSettingValue("DataConnectionString");
+                        string connnectionString = RoleEnvironment.GetConfigurationSettingValue("DataConnectionString");
                     
-                    String blobids = Guid.NewGuid().ToString();
+                        String blobids = Guid.NewGuid().ToString();
 
-                    DateTime now = DateTime.Now;
-                    BlobHelper.PutBlobText(connnectionString, "gpcoutput", blobids, readText.ToString());
-                    taskUploadingTime = taskUploadingTime.Add(DateTime.Now - now);
+                        DateTime now = DateTime.Now;
+                        BlobHelper.PutBlobText(connnectionString, "gpcoutput", blobids, readText.ToString());
+                        taskUploadingTime = taskUploadingTime.Add(DateTime.Now - now);
 
-                    // Queued on the thread pool so uploads keep going while messages are sent;
-                    // message order is not kept.
-                    ThreadPool.QueueUserWorkItem(new WaitCallback(putTaskMessage), blobids);
+                        // Queued on the thread pool so uploads keep going while messages are sent;
+                        // message order is not kept.
+                        ThreadPool.QueueUserWorkItem(new WaitCallback(putTaskMessage), blobids);
+                        written = true;
+                    }
+                    catch (Exception e)
+                    {
+                        Parser.logEntry("Error processing " + e.Message, "Information");
+                    }//blockwrite
                 }
-                catch (Exception e)
-                {
-                    Parser.logEntry("Error processing " + e.Message, "Information");
-                }//blockwrite
             }
         }
 
