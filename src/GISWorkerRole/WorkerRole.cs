@@ -95,7 +95,7 @@ namespace GISWorkerRole
                 // Parse files into Polygon Data Structure
                 var parseStart = DateTime.Now;
                 _parseFiles(msg);
-                parseTime = parseTime.Add(DateTime.Now.Subtract(parseStart));
+                parseTime = parseTime.Add(DateTime.Now.Subtract(parseStart) - fileDownloadTime);
 
                 Parser.logEntry("Parsing ends and task creation starts at: " + DateTime.Now.ToString(), "Information");
               
@@ -384,9 +384,7 @@ namespace GISWorkerRole
             {
                 try
                 {
-                    // Op text must match a GpcOperation name exactly, or Enum.Parse throws. When a
-                    // clip fails, clippedPolygon keeps the previous pair's result, which is then
-                    // appended again.
+                    // Op text must match a GpcOperation name exactly, or Enum.Parse throws.
                     clippedPolygon = polygon.Clip((GpcOperation)Enum.Parse(typeof(GpcOperation), op), polygon.overlayPolygons[j]);
                     clippedPolygon.fID = polygon.fID + "-" + polygon.overlayPolygons[j].fID;
                     clippedPolygon.srsname = polygon.srsname;
@@ -395,6 +393,7 @@ namespace GISWorkerRole
                 catch (Exception e)
                 {
                     Parser.logEntry(e.Message + " :Error during GPC Clipping.");
+                    continue;
                 }
 
                 // polygonwrite
