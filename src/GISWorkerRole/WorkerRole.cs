@@ -403,7 +403,7 @@ namespace GISWorkerRole
                 }
                 catch (Exception e)
                 {
-                    Parser.logEntry(e.Message + " Error after clipping" + Parser.PolygonToString(clippedPolygon));
+                    Parser.logEntry(e.Message + " Error after clipping" + clippedPolygon.fID);
                 }
             }
             try
