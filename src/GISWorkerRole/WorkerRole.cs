@@ -28,13 +28,13 @@ namespace GISWorkerRole
         static string connectionstring;
         public StringBuilder outputBlob = new StringBuilder();
 
-        private TimeSpan fileDownloadTime = new TimeSpan(0, 0, 0);
-        private TimeSpan parseTime = new TimeSpan(0, 0, 0);
-        private TimeSpan graphCreation = new TimeSpan(0, 0, 0);
-        private TimeSpan totalTaskCreationTime = new TimeSpan(0, 0, 0);
-        private TimeSpan taskUploadingTime = new TimeSpan(0, 0, 0);
-        private TimeSpan taskDownloadingTime = new TimeSpan(0, 0, 0);
-        private TimeSpan processingTime = new TimeSpan(0, 0, 0);
+        private TimeSpan fileDownloadTime = TimeSpan.Zero;
+        private TimeSpan parseTime = TimeSpan.Zero;
+        private TimeSpan graphCreation = TimeSpan.Zero;
+        private TimeSpan totalTaskCreationTime = TimeSpan.Zero;
+        private TimeSpan taskUploadingTime = TimeSpan.Zero;
+        private TimeSpan taskDownloadingTime = TimeSpan.Zero;
+        private TimeSpan processingTime = TimeSpan.Zero;
 
         string instance_id;
 
@@ -72,13 +72,13 @@ namespace GISWorkerRole
             // Timers are reset on each pass so the timing message reports only the current job.
             while (true)
             {
-                fileDownloadTime = new TimeSpan(0, 0, 0);
-                parseTime = new TimeSpan(0, 0, 0);
-                graphCreation = new TimeSpan(0, 0, 0);
-                totalTaskCreationTime = new TimeSpan(0, 0, 0);
-                taskUploadingTime = new TimeSpan(0, 0, 0);
-                taskDownloadingTime = new TimeSpan(0, 0, 0);
-                processingTime = new TimeSpan(0, 0, 0);
+                fileDownloadTime = TimeSpan.Zero;
+                parseTime = TimeSpan.Zero;
+                graphCreation = TimeSpan.Zero;
+                totalTaskCreationTime = TimeSpan.Zero;
+                taskUploadingTime = TimeSpan.Zero;
+                taskDownloadingTime = TimeSpan.Zero;
+                processingTime = TimeSpan.Zero;
                 QueueHelper Qhelper = new QueueHelper(connectionString);
                 CloudQueueMessage msg = new CloudQueueMessage("");
                 DateTime start = DateTime.Now;
