@@ -232,8 +232,8 @@ namespace GISWorkerRole
                 int instns = RoleEnvironment.CurrentRoleInstance.Role.Instances.Count();
                 int extra = (curDoc1.poly.Count) % instns;
 
-                m = index * (int)Math.Floor((double)curDoc1.poly.Count / instns) + Math.Min(index, extra);
-                n = (index + 1) * (int)Math.Floor((double)curDoc1.poly.Count / instns) + Math.Min(index + 1, extra) - 1;
+                m = index * (curDoc1.poly.Count / instns) + Math.Min(index, extra);
+                n = (index + 1) * (curDoc1.poly.Count / instns) + Math.Min(index + 1, extra) - 1;
 
                 // Tail is removed first so m still indexes the untrimmed list. If this throws, the
                 // instance keeps the whole layer.
@@ -246,8 +246,6 @@ namespace GISWorkerRole
             }
 
 
-            basePoly = new List<Polygon>();
-            overlayPoly = new List<Polygon>();
             basePoly = curDoc1.poly;
             overlayPoly = curDoc2.poly;
             curDoc1.poly = null;
@@ -269,8 +267,6 @@ namespace GISWorkerRole
             blobs = new List<string>();
             StringBuilder readText = new StringBuilder();
 
-            QueueHelper qHelper = new QueueHelper(connectionstring);
-
             // One blob per base polygon: the base text followed by each touching overlay polygon,
             // each prefixed by '['. Empty overlay strings are skipped so no empty fields appear.
             foreach (Polygon poly in basePoly)
@@ -288,12 +284,10 @@ namespace GISWorkerRole
                                 readText.Append("[" + ovlyPoly);
                         }
 
-                        string connnectionString = RoleEnvironment.GetConfigurationSettingValue("DataConnectionString");
-                    
                         String blobids = Guid.NewGuid().ToString();
 
                         DateTime now = DateTime.Now;
-                        BlobHelper.PutBlobText(connnectionString, "gpcoutput", blobids, readText.ToString());
+                        BlobHelper.PutBlobText(connectionString, "gpcoutput", blobids, readText.ToString());
                         taskUploadingTime = taskUploadingTime.Add(DateTime.Now - now);
 
                         // Queued on the thread pool so uploads keep going while messages are sent;
@@ -364,7 +358,6 @@ namespace GISWorkerRole
 
         private void _processPolygon(Polygon polygon, BlobHelper blobObject, string blobID)
         {
-            QueueHelper qHelper = new QueueHelper(connectionString);
             Polygon clippedPolygon = new Polygon();
             StringBuilder PolygonList = new StringBuilder();
             int opolyLen = 0;
