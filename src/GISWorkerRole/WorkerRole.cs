@@ -284,15 +284,15 @@ namespace GISWorkerRole
                                 readText.Append("[" + ovlyPoly);
                         }
 
-                        String blobids = Guid.NewGuid().ToString();
+                        string blobId = Guid.NewGuid().ToString();
 
                         DateTime now = DateTime.Now;
-                        BlobHelper.PutBlobText(connectionString, "gpcoutput", blobids, readText.ToString());
+                        BlobHelper.PutBlobText(connectionString, "gpcoutput", blobId, readText.ToString());
                         taskUploadingTime = taskUploadingTime.Add(DateTime.Now - now);
 
                         // Queued on the thread pool so uploads keep going while messages are sent;
                         // message order is not kept.
-                        ThreadPool.QueueUserWorkItem(new WaitCallback(putTaskMessage), blobids);
+                        ThreadPool.QueueUserWorkItem(new WaitCallback(putTaskMessage), blobId);
                         written = true;
                     }
                     catch (Exception e)
@@ -406,8 +406,8 @@ namespace GISWorkerRole
                 // written by Run.
                 if (outputBlob.Length + PolygonList.Length >= 2000000)
                 {
-                    string outputblobids = Guid.NewGuid().ToString();
-                    BlobHelper.PutBlock(connectionString, "gpcfilesdynamic", "resultdynamic.xml",outputblobids, outputBlob.ToString());
+                    string blockId = Guid.NewGuid().ToString();
+                    BlobHelper.PutBlock(connectionString, "gpcfilesdynamic", "resultdynamic.xml",blockId, outputBlob.ToString());
                     outputBlob.Clear();
                     outputBlob.Append(PolygonList.ToString());
                 }
