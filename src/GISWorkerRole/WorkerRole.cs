@@ -50,7 +50,7 @@ namespace GISWorkerRole
         public static List<Polygon> overlayPoly = null;
         public static int concurrencyLimit = 8;
         /// <summary>
-        /// Marked atomic, but the shown code never changes these with Interlocked; processed is
+        /// Marked atomic, but nothing changes these with Interlocked; processed is
         /// only ever set to 1.
         /// </summary>
         public static int currentOps = 0; //atomic
