@@ -351,7 +351,6 @@ namespace GISWorkerRole
             catch (Exception e)
             {
                 Parser.logEntry(e.Message + " :Error during residue deletion.");
-                return true;
             }
             return true;
         }
